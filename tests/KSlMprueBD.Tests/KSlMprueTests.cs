@@ -204,10 +204,11 @@ namespace KSlMprueBD.Tests
             KSlMprue registros = Conectar();
             KSlMprue generico = Conectar();
             servidor.Detener();
-            servidor.Iniciar();
             int cuantos;
             object parametros = DBNull.Value;
             object ownerData = null;
+            Assert.Throws<COMException>(() => registros.AS_GetRecords("EMPLEADOS", -1, out cuantos, 0, "", ref parametros, ref ownerData));
+            servidor.Iniciar();
             Assert.Equal(3, ((object[])registros.AS_GetRecords("EMPLEADOS", -1, out cuantos, 0, "", ref parametros, ref ownerData)).Length);
             object datos;
             Assert.Throws<COMException>(() => generico.Generic(new object[] { "SELECT 1" }, out datos));

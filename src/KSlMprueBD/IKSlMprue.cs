@@ -11,7 +11,7 @@ namespace KSlMprueBD
     [Guid("5C61DE9F-AED2-461F-BDF9-1DE75FDE4DB4")]
     public interface IKSlMprue
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string servidor, string puerto);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();

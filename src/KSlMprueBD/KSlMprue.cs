@@ -17,8 +17,8 @@ namespace KSlMprueBD
         private object g_data_in = null;
         private object g_data_out = null;
         private string g_Txterror = null;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_puerto;
         string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         public KSlMprue()
@@ -27,7 +27,7 @@ namespace KSlMprueBD
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -477,11 +477,11 @@ namespace KSlMprueBD
                 throw new COMException(e.GetType().FullName + "  " + e.Message);
             }
         }
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string puerto)
         {
-            this.g_valueA = valueA;
-            this.g_valueB = valueB;
-            com = new ServiceWrapper<IKactusWcfService>(valueA, valueB).Channel;
+            this.g_servidor = servidor;
+            this.g_puerto = puerto;
+            com = new ServiceWrapper<IKactusWcfService>(servidor, puerto).Channel;
         }
         private void OnChannelFaulted(object sender, EventArgs e)
         {

@@ -1,9 +1,5 @@
-using KactusDiscovery;
-using KSlMprueBD.ServiceReference;
 using System;
 using System.Runtime.InteropServices;
-using System.ServiceModel;
-using System.ServiceModel.Channels;
 
 namespace KSlMprueBD
 {

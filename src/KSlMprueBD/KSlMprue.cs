@@ -3,7 +3,6 @@ using KSlMprueBD.ServiceReference;
 using System;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
 
 namespace KSlMprueBD
 {

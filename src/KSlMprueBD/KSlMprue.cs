@@ -77,7 +77,7 @@ namespace KSlMprueBD
                 Params = "";
             }
             object[] paramsP;
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
                 paramsP = (object[])Params;
             else
             {
@@ -256,8 +256,7 @@ namespace KSlMprueBD
             {
                 g_data_in = p_data_in;
                 object[] p_dataOUT;
-                object[] pDataIN = (object[])p_data_in;
-                int result = com.ProgramLogin(pDataIN, out p_dataOUT, out p_txtError);
+                int result = com.ProgramLogin((object[])p_data_in, out p_dataOUT, out p_txtError);
 
                 p_data_out = p_dataOUT;
                 return result;
@@ -367,9 +366,8 @@ namespace KSlMprueBD
         {
             try
             {
-                object[] pArrProgramaP = (object[])pArrPrograma;
                 object[] pDataOUTP;
-                com.BuscarPathProgramaArreglo(pArrProgramaP, pStParams, pStTipUsua, pStCodUsua, out pDataOUTP);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pDataOUTP);
                 pDataOUT = pDataOUTP;
             }
             catch (FaultException fe)
@@ -393,9 +391,7 @@ namespace KSlMprueBD
         {
             try
             {
-                object[] pDataINP = (object[])pDataIN;
-                int result = com.GenerarRMT(pDataINP);
-                return result;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException fe)
             {
@@ -418,8 +414,7 @@ namespace KSlMprueBD
         {
             try
             {
-                object[] pDataINP = (object[])pDataIN;
-                com.AsignaEmpresa(pDataINP);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException fe)
             {
@@ -442,9 +437,8 @@ namespace KSlMprueBD
         {
             try
             {
-                object[] patDataINP = (object[])pDataIN;
                 object[] pDataOUTP;
-                int result = com.EjecutarSQL(patDataINP, out pDataOUTP, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out pDataOUTP, out pStError);
                 pDataOUT = pDataOUTP;
                 return result;
             }
@@ -456,18 +450,16 @@ namespace KSlMprueBD
             {
                 InicializaServer();
 
-                object[] patDataINP = (object[])pDataIN;
                 object[] pDataOUTP;
-                int result = com.EjecutarSQL(patDataINP, out pDataOUTP, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out pDataOUTP, out pStError);
                 pDataOUT = pDataOUTP;
                 return result;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                object[] patDataINP = (object[])pDataIN;
                 object[] pDataOUTP;
-                int result = com.EjecutarSQL(patDataINP, out pDataOUTP, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out pDataOUTP, out pStError);
                 pDataOUT = pDataOUTP;
                 return result;
             }
